@@ -3,7 +3,6 @@ using TorneTec.Hbc.Data;
 using System.Collections.Generic;
 using occTools = torneTec.EIF.Tools.Occurrence;
 using opcodeTools = torneTec.EIF.Tools.Opcode;
-using palladionTools = torneTec.EIF.Tools.Palladion;
 using System;
 using torneTec.EIF.Tools;
 

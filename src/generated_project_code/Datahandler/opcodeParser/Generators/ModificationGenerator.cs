@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TorneTec.Hbc.Data;
 using System.Collections;
-using EifScriptingInterface = TorneTec.EIF.Datahandler.OpcodeParserIF;
 using torneTec.EIF.Datahandler.OpcodeParser.Functions;
 using opcodeTools = torneTec.EIF.Tools.Opcode;
 using torneTec.EIF.Tools;

@@ -102,7 +102,7 @@ namespace torneTec.EIF.Action
                 }
                 UInt32 Offset = (UInt32)(Address - MemoryContentList[0].Address);
 
-                var Content = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU((UInt64)(MemoryContentList[0].Value), (0), Offset, (UInt32)Size, BitHandlerFlags);
+                var Content = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU((UInt64)(MemoryContentList[0].Value), (0), Offset * 8, (UInt32)Size, BitHandlerFlags);
                 var ConvertedContent = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU(Content, 0, 0, (UInt32)Size, BitHandlerFlags);
                 return MemoryContentList[0].Value.New(ConvertedContent, true, false);
             }
@@ -162,7 +162,7 @@ namespace torneTec.EIF.Action
             this.iDatAddress = Handle.Get<IDataAccessor<UInt64>>("Address") ?? access.DataAspect.GetDataAccessor<UInt64>("Address");
             this.iDatAddressEnd = Handle.Get<IDataAccessor<UInt64>>("AddressEnd") ?? access.DataAspect.GetDataAccessor<UInt64>("AddressEnd");
             this.iDatContent = Handle.Get<IDataAccessor<IList<Byte>>>("Content") ?? access.DataAspect.GetDataAccessor<IList<Byte>>("Content");
-            this.iRelMemoryProvider = Handle.Get<IRelationAccessor>("torneTec_EIF_Datahandler_Memory");
+            this.iRelMemoryProvider = Handle.Get<IRelationAccessor>("torneTec_EIF_Memory");
             this.BitHandlerFlags = torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_little | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.sign_unsigned;
 
             this.RegisterFunctions();
@@ -174,7 +174,7 @@ namespace torneTec.EIF.Action
             this.RegisterWriteFunction("mem", this.SetMemoryContent);
         }
 
-        private bool GetMemoryContent(IFunctionProcessor iFunctionProcessor, IList<ValueType> Parameter, out ValueType Value, torneTec.EIF.Container Flags)
+        private bool GetMemoryContent(IFunctionProcessor iFunctionProcessor, IList<ValueType> Parameter, out ValueType Value, Container Flags)
         {
             if (Parameter.Count != 2 || !CheckParams(Parameter))
             {
@@ -223,7 +223,7 @@ namespace torneTec.EIF.Action
             return true;
         }
 
-        private bool SetMemoryContent(IFunctionProcessor iFunctionProcessor, IList<ValueType> Parameter, ValueType Value, torneTec.EIF.Container Flags)
+        private bool SetMemoryContent(IFunctionProcessor iFunctionProcessor, IList<ValueType> Parameter, ValueType Value, Container Flags)
         {
             if (Parameter.Count != 2 || !CheckParams(Parameter))
             {

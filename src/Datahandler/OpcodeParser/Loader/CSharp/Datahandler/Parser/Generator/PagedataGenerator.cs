@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using TorneTec.Hbc.Data;
-using TorneTec.Hbc.Tools;
-using TorneTec.Hbc.Tools.Utilities;
 
 using torneTec.EIF.Datahandler.OpcodeParser.Functions;
 using torneTec.EIF.Tools;

@@ -1,0 +1,6 @@
+namespace torneTec.EIF.Datamanager
+{
+    public interface IFUndoRedo
+    {
+    }
+}
