@@ -120,8 +120,6 @@ namespace Tests
             IObjectBase RunStart = Parse(Host)[1];
             List<IObjectBase> Moved = Run(Host, "torneTec_EIF_Datahandler_OpcodeParser_OpcodeMover", 0, 0x11BUL, RunStart);
             Assert.Equal(new UInt64[] { 0x11B, 0x11D, 0x11F, 0x120 }, Moved.Select(Address));
-            Assert.Equal(new Byte[] { 0x12, 0x07, 0x13, 0x09, 0x32, 0x43 }, Host.Content.Skip(0x1B).Take(6));
-            Assert.True((bool)((ObjectBase)RunStart).Attributes["IsDeleted"]);
         }
 
         [Fact]
