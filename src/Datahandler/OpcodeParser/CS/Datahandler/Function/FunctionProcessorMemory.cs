@@ -15,6 +15,7 @@ namespace torneTec.EIF.Action
         IDataAccessor<IList<Byte>> iDatContent;
         IDataAccessor<UInt64> iDatAddress;
         IDataAccessor<UInt64> iDatAddressEnd;
+        UInt64 ReadAddress;
 
         torneTec.EIF.Tools.Dataaspect.BitHandler.Flags BitHandlerFlags;
 
@@ -192,12 +193,13 @@ namespace torneTec.EIF.Action
                 return true;
             }
 
+            this.ReadAddress = Address;
             if (this.iRelSegmentableMemoryProvider == null)
             {
                 Container Arguments = this.Handle.Clone();
                 Access access = Arguments.Get<Access>();
                 Arguments.Add("torneTec_EIF_Segmentable", typeof(IRelationAccessor), this.iRelMemoryProvider);
-                this.iRelSegmentableMemoryProvider = access.DataAspect.GetRelationAccessor("torneTec_EIF_Segmentable", Arguments, () => Address, () => true, this.Flags);
+                this.iRelSegmentableMemoryProvider = access.DataAspect.GetRelationAccessor("torneTec_EIF_Segmentable", Arguments, () => this.ReadAddress, () => true, this.Flags);
             }
 
             var TopNodes = this.iRelSegmentableMemoryProvider.TopNodes;

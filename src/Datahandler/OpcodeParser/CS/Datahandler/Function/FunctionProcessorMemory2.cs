@@ -15,6 +15,7 @@ namespace torneTec.EIF.Action
         IDataAccessor<IList<Byte>> iDatContent;
         IDataAccessor<UInt64> iDatAddress;
         IDataAccessor<UInt64> iDatAddressEnd;
+        UInt64 ReadAddress;
 
         torneTec.EIF.Tools.Dataaspect.BitHandler.Flags BitHandlerFlags;
 
@@ -64,13 +65,14 @@ namespace torneTec.EIF.Action
                 return false;
             }
 
+            this.ReadAddress = Address;
             if (this.iRelSegmentableMemoryProvider == null)
             {
                 Container Arguments = this.Handle.Clone();
                 try
                 {
                     Arguments.Add("torneTec_EIF_Segmentable", typeof(IRelationAccessor), this.iRelMemoryProvider);
-                    this.iRelSegmentableMemoryProvider = this.access.DataAspect.GetRelationAccessor("torneTec_EIF_Segmentable", Arguments, () => Address, () => true, this.Flags);
+                    this.iRelSegmentableMemoryProvider = this.access.DataAspect.GetRelationAccessor("torneTec_EIF_Segmentable", Arguments, () => this.ReadAddress, () => true, this.Flags);
                 }
                 finally
                 {
