@@ -88,6 +88,10 @@ namespace Tests
             Assert.Equal(new UInt64[] { 0x116 }, Predecessors(Host, 0x118));
             Assert.Contains("Parsing opcodes from 0x100", Output.ToString());
             Assert.Contains("Imported 13 opcodes in", Output.ToString());
+
+            Host Skipping = new Host(0x100, new Byte[] { 0x10, 0x01, 0x30, 0x41, 0x0B, 0x01, 0x44, 0x40, 0x0B, 0x01, 0x31, 0x43 }, new UInt64[] { 0x100 });
+            Parse(Skipping);
+            Assert.Equal(new UInt64[] { 0x106 }, Predecessors(Skipping, 0x10A));
         }
 
         [Fact]

@@ -53,6 +53,7 @@ namespace TinyCpuHost
             new Instruction(0x41, 0xFF, "BNZ", 3, OpcodeFlags.BranchConditional, "opc.address.next.positive = (opc >> 8) & 0xFFFF; opc.address.next.negative = opc.address + 3", "PC = (Z == 0) * opc.address.next.positive + Z * opc.address.next.negative"),
             new Instruction(0x42, 0xFF, "CALL", 3, OpcodeFlags.Call, Target + "; opc.address.skip = opc.address + 3", "SP = (SP - 2) & 0xFFFF; mem(SP, 16) = opc.address.skip; " + Next),
             new Instruction(0x43, 0xFF, "RET", 1, OpcodeFlags.Return, null, "PC = mem(SP, 16); SP = (SP + 2) & 0xFFFF"),
+            new Instruction(0x44, 0xFF, "SKZ", 1, (OpcodeFlags)0x101, "opc.address.next = opc.address + 1; opc.address.skip = opc.address + 4", "PC = Z * opc.address.skip + (Z == 0) * opc.address.next"),
         };
 
         private readonly Host Host;

@@ -370,6 +370,9 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 							}
 							return result;
 						}
+						Address = pendingAddresses.Keys.First<ulong>();
+						predecessors = pendingAddresses[Address];
+						pendingAddresses.Remove(Address);
 					}
 					if (pendingSnapshots.ContainsKey(Address))
 					{

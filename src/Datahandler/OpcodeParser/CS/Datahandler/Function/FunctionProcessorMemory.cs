@@ -47,7 +47,7 @@ namespace torneTec.EIF.Action
                 }
                 if (0 < MemoryContentList.Count)
                 {
-                    if (MemoryContentList.Last() != MemoryMirror[Address])
+                    if (!MemoryContentList.Contains(MemoryMirror[Address]))
                     {
                         if (!MemoryMirror[Address].Value.ValueValid)
                         {
@@ -123,7 +123,8 @@ namespace torneTec.EIF.Action
                     {
                         take = (UInt32)MemoryContent.Size - drop;
                     }
-                    value = new List<Byte>(torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU((UInt64)(MemoryContent.Value), 0, drop, take, BitHandlerFlags));
+                    var inst = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU((UInt64)(MemoryContent.Value), 0, drop, take, BitHandlerFlags);
+                    value = Enumerable.ToList(Enumerable.Concat(value, Enumerable.Skip(inst, value.Count)));
                 }
                 else
                 {
