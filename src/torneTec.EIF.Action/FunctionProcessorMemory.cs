@@ -69,16 +69,16 @@ namespace torneTec.EIF.Action
         {
             UInt64 cnt = (Size + 8 - 1) / 8;
 
-            MemoryContent MemoryContentList = new MemoryContent(Address, Size, Value);
+            MemoryContent Content = new MemoryContent(Address, Size, Value);
             for (UInt64 i = Address; i < Address + cnt; i++)
             {
                 if (MemoryMirror.ContainsKey(i))
                 {
-                    MemoryMirror[i] = MemoryContentList;
+                    MemoryMirror[i] = Content;
                 }
                 else
                 {
-                    MemoryMirror.Add(i, MemoryContentList);
+                    MemoryMirror.Add(i, Content);
                 }
             }
         }

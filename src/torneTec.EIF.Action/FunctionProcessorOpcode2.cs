@@ -18,7 +18,7 @@ namespace torneTec.EIF.Action
         IDataAccessor<IList<Byte>> iDatOpcode;
         IDataAccessor<UInt64> iDatAddress;
         FunctionProcessorOpcode2.Flags FlagsLocal;
-        torneTec.EIF.Tools.Dataaspect.BitHandler.Flags BithandlerFlags;
+        torneTec.EIF.Tools.Dataaspect.BitHandler.Flags BitHandlerFlags;
 
         public FunctionProcessorOpcode2(Container Handle, Func<IObjectBase> OpcodeProvider, Container Flags)
         {
@@ -29,16 +29,16 @@ namespace torneTec.EIF.Action
             this.iDatAddress = Handle.Get<IDataAccessor<UInt64>>("Address") ?? access.DataAspect.GetDataAccessor<UInt64>("Address");
 
             this.FlagsLocal = Flags.Get<FunctionProcessorOpcode2.Flags>();
-            this.BithandlerFlags = Flags.Get<torneTec.EIF.Tools.Dataaspect.BitHandler.Flags>();
-            if (0 == (this.BithandlerFlags & (torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_big | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_little)))
+            this.BitHandlerFlags = Flags.Get<torneTec.EIF.Tools.Dataaspect.BitHandler.Flags>();
+            if (0 == (this.BitHandlerFlags & (torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_big | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_little)))
             {
                 if (0 < (FlagsLocal & FunctionProcessorOpcode2.Flags.endian_big))
                 {
-                    this.BithandlerFlags = torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_big | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.sign_signed;
+                    this.BitHandlerFlags = torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_big | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.sign_signed;
                 }
                 else
                 {
-                    this.BithandlerFlags = torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_little | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.sign_signed;
+                    this.BitHandlerFlags = torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.endian_little | torneTec.EIF.Tools.Dataaspect.BitHandler.Flags.sign_signed;
                 }
             }
         }
@@ -63,7 +63,7 @@ namespace torneTec.EIF.Action
             IList<Byte> Value;
             Value = this.iDatOpcode.GetValue(Node);
 
-            Int64 read = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueS(Value, 0, 0, (UInt32)(Value.Count() * 8), this.BithandlerFlags);
+            Int64 read = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueS(Value, 0, 0, (UInt32)(Value.Count() * 8), this.BitHandlerFlags);
 
             expression = new Action(read);
             return true;

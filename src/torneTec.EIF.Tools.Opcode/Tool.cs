@@ -9,7 +9,7 @@ namespace torneTec.EIF.Tools.Opcode
     {
         public readonly IRelationAccessor iRelOpcode2Opcode;
         public readonly IDataAccessor<UInt64> iDatLength;
-        public readonly IGenerator<IObjectBase> iGenOpcodeModifcation;
+        public readonly IGenerator<IObjectBase> iGenOpcodeModification;
         public readonly Func<IEnumerable<KeyValuePair<UInt64, UInt64>>> FreeCodeAreasFunctor;
 
         private readonly IDataAccessor<UInt64> iDatAddress;
@@ -20,7 +20,7 @@ namespace torneTec.EIF.Tools.Opcode
             this.iRelOpcode2Opcode = Handle.Get<IRelationAccessor>("torneTec_EIF_Opcode") ?? Access.DataAspect.GetRelationAccessor("torneTec_EIF_Opcode", Handle);
             this.iDatAddress = Handle.Get<IDataAccessor<UInt64>>("Address") ?? Access.DataAspect.GetDataAccessor<UInt64>("Address");
             this.iDatLength = Handle.Get<IDataAccessor<UInt64>>("Length") ?? Access.DataAspect.GetDataAccessor<UInt64>("Length");
-            this.iGenOpcodeModifcation = Handle.Get<IGenerator<IObjectBase>>("torneTec_EIF_Datahandler_Opcode_Modification") ?? Access.DataAspect.GetGenerator<IObjectBase>("torneTec_EIF_Datahandler_Opcode_Modification", Handle, Flags);
+            this.iGenOpcodeModification = Handle.Get<IGenerator<IObjectBase>>("torneTec_EIF_Datahandler_Opcode_Modification") ?? Access.DataAspect.GetGenerator<IObjectBase>("torneTec_EIF_Datahandler_Opcode_Modification", Handle, Flags);
             this.FreeCodeAreasFunctor = Handle.Get<Func<IEnumerable<KeyValuePair<UInt64, UInt64>>>>("FreeCodeAreas");
         }
 

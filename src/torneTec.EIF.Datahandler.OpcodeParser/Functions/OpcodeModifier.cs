@@ -39,7 +39,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 
         public IEnumerable<IObjectBase> ModifyOpcodes(Int32 n, IEnumerable<IObjectBase> iObjectOpcodes)
         {
-            List<IObjectBase> temp = new List<IObjectBase>() { null };
+            List<IObjectBase> FailedResult = new List<IObjectBase>() { null };
             List<IObjectBase> Opcodes = new List<IObjectBase>();
 
             foreach (KeyValuePair<UInt64, UInt64> free in OpcodeTools.FreeCodeAreasFunctor.Invoke())
@@ -58,11 +58,11 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 
                     if (4 < length)
                     {
-                        IObjectBase iObjectOpcode = OpcodeTools.iGenOpcodeModifcation.Generate<IObjectBase>(iObjectOpcodes, iObjectOpcodes, baseAdr);
+                        IObjectBase iObjectOpcode = OpcodeTools.iGenOpcodeModification.Generate<IObjectBase>(iObjectOpcodes, iObjectOpcodes, baseAdr);
                         if (null == iObjectOpcode)
                         {
                             occTools.OccurrenceParser.OccErrorType = occTools.OccurrenceParser.ErrorTypes.EXCEPTION;
-                            return temp;
+                            return FailedResult;
                         }
 
                         UInt64 len = OpcodeTools.iDatLength.GetValue(iObjectOpcode);
@@ -82,7 +82,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
             }
 
             occTools.OccurrenceParser.OccErrorType = occTools.OccurrenceParser.ErrorTypes.OUT_OF_MEMORY;
-            return temp;
+            return FailedResult;
         }
 
         public override string ToString()

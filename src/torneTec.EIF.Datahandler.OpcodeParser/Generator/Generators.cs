@@ -29,7 +29,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Generator
         /// <param name="args">Container, Container</param>
 		[GeneratorProviderAttribute("torneTec_EIF_Datahandler_OpcodeParser_OpcodeMover")]
         public static IGenerator<IObjectBase> OpcodeMover(IInitializationInfo initInfo, System.Collections.IList args){
-			return new torneTec.EIF.Datahandler.OpcodeParser.Generators.OpcodesMoverGenerator(args);
+			return new torneTec.EIF.Datahandler.OpcodeParser.Generators.OpcodeMoverGenerator(args);
 		}
 		
 		/// <summary>

@@ -9,19 +9,19 @@ using torneTec.EIF.Tools;
 
 namespace torneTec.EIF.Datahandler.OpcodeParser.Generators
 {
-    public class OpcodesMoverGenerator : TorneTec.Hbc.Data.Helpers.Generator.GeneratorBase<IObjectBase>
+    public class OpcodeMoverGenerator : TorneTec.Hbc.Data.Helpers.Generator.GeneratorBase<IObjectBase>
     {
         private OpcodeMover OpcodeMover;
         private int ParameterSet;
 
-        public OpcodesMoverGenerator(IList args)
+        public OpcodeMoverGenerator(IList args)
         {
             this.InitializeParam(args);
         }
 
         public void InitializeParam(IList args)
         {
-            this.ParameterSet = ArgumentParser.CheckArgumentSchema(args, OpcodesMoverGenerator.ParameterSets);
+            this.ParameterSet = ArgumentParser.CheckArgumentSchema(args, OpcodeMoverGenerator.ParameterSets);
 
             if (0 > this.ParameterSet)
             {
@@ -48,7 +48,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Generators
 
         public override IEnumerable<IObjectBase> GenerateMultiple1(int n, IList args)
         {
-            int i = ArgumentParser.CheckArgumentSchema(args, OpcodesMoverGenerator.Usages[this.ParameterSet]);
+            int i = ArgumentParser.CheckArgumentSchema(args, OpcodeMoverGenerator.Usages[this.ParameterSet]);
 
             switch (i)
             {
