@@ -33,7 +33,6 @@ namespace torneTec.EIF.Action
                 this.Value = Value;
             }
         }
-        // private
         private List<MemoryContent> GetMemoryContent(UInt64 Address, UInt64 Size)
         {
             List<MemoryContent> MemoryContentList = new List<MemoryContent>();
@@ -64,7 +63,6 @@ namespace torneTec.EIF.Action
             return MemoryContentList;
         }
 
-        // private
         private void WriteMemoryLocal(UInt64 Address, UInt64 Size, ValueType Value)
         {
             UInt64 cnt = (Size + 8 - 1) / 8;
@@ -83,7 +81,6 @@ namespace torneTec.EIF.Action
             }
         }
 
-        // private
         private ValueType ReadMemoryLocal(UInt64 Address, UInt64 Size)
         {
             List<MemoryContent> MemoryContentList = GetMemoryContent(Address, Size);
@@ -103,7 +100,7 @@ namespace torneTec.EIF.Action
                 }
                 UInt32 Offset = (UInt32)(Address - MemoryContentList[0].Address);
 
-                var Content = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU((UInt64)(MemoryContentList[0].Value), (0), Offset * 8, (UInt32)Size, BitHandlerFlags);
+                var Content = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU((UInt64)(MemoryContentList[0].Value), 0, Offset * 8, (UInt32)Size, BitHandlerFlags);
                 var ConvertedContent = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueU(Content, 0, 0, (UInt32)Size, BitHandlerFlags);
                 return MemoryContentList[0].Value.New(ConvertedContent, true, false);
             }
@@ -152,7 +149,6 @@ namespace torneTec.EIF.Action
             return MemoryContentList[0].Value.New(converted, true, false);
         }
         
-        // private
         Dictionary<UInt64, MemoryContent> MemoryMirror = new Dictionary<UInt64, MemoryContent>();
 
         public FunctionProcessorMemory(Container Handle, Container Flags)
@@ -212,8 +208,7 @@ namespace torneTec.EIF.Action
 
             IObjectBase Node = TopNodes.First();
 
-            IList<Byte> Data;
-            Data = this.iDatContent.GetValue(Node);
+            IList<Byte> Data = this.iDatContent.GetValue(Node);
 
             if (!torneTec.EIF.Datamanager.Function.Segmentable.GetOffset(Node, this.iDatAddress, this.iDatAddressEnd, Address, out Offset))
             {
@@ -234,18 +229,8 @@ namespace torneTec.EIF.Action
                 return true;
             }
 
-            bool status = true;
-            UInt64 Address = 0;
-            UInt64 Size = 0;
-
-            if (status)
-            {
-                Address = (UInt64)Parameter[0];
-            }
-            if (status)
-            {
-                Size = (UInt64)Parameter[1];
-            }
+            UInt64 Address = (UInt64)Parameter[0];
+            UInt64 Size = (UInt64)Parameter[1];
 
             this.WriteMemoryLocal(Address, Size, Value);
             return true;

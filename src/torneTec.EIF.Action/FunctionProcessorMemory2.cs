@@ -92,8 +92,7 @@ namespace torneTec.EIF.Action
 
             IObjectBase Node = TopNodes.First();
 
-            IList<Byte> Value;
-            Value = this.iDatContent.GetValue(Node);
+            IList<Byte> Value = this.iDatContent.GetValue(Node);
 
             if (!torneTec.EIF.Datamanager.Function.Segmentable.GetOffset(Node, this.iDatAddress, this.iDatAddressEnd, Address, out Offset))
             {

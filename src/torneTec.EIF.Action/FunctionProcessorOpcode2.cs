@@ -60,8 +60,7 @@ namespace torneTec.EIF.Action
 
             IObjectBase Node = OpcodeProvider.Invoke();
 
-            IList<Byte> Value;
-            Value = this.iDatOpcode.GetValue(Node);
+            IList<Byte> Value = this.iDatOpcode.GetValue(Node);
 
             Int64 read = torneTec.EIF.Tools.Dataaspect.BitHandler.ConvertValueS(Value, 0, 0, (UInt32)(Value.Count() * 8), this.BitHandlerFlags);
 
@@ -79,9 +78,7 @@ namespace torneTec.EIF.Action
 
             IObjectBase Node = OpcodeProvider.Invoke();
 
-            UInt64 Value;
-
-            Value = this.iDatAddress.GetValue(Node);
+            UInt64 Value = this.iDatAddress.GetValue(Node);
 
             expression = new Action((Int64)Value);
             return true;

@@ -215,9 +215,8 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 
 		private IObjectBase Parse(ulong Address)
 		{
-			List<ulong> breakPoints = this.BreakPoints;
 			OpcodeParser.ParserTraceElement parserTraceElement = null;
-			IObjectBase result = this.Parse(Address, 0uL, 0uL, false, breakPoints, parserTraceElement);
+			IObjectBase result = this.Parse(Address, 0uL, 0uL, false, this.BreakPoints, parserTraceElement);
 			if (parserTraceElement != null)
 			{
 				if (parserTraceElement.HasErrorus)
@@ -392,10 +391,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 						}
 						break;
 					}
-					currentOpcode = this.iGenOpcode.Generate<IObjectBase>(new object[]
-					{
-						Address
-					});
+					currentOpcode = this.iGenOpcode.Generate<IObjectBase>(Address);
 					if (result == null)
 					{
 						result = currentOpcode;
@@ -897,7 +893,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 					"Name: ",
 					this.iDatName.GetValue(this.UnknownOpcodesDatabase[code].First<IObjectBase>()),
 					" Code: ",
-					ArrayHandler.ArrayToString<byte>(code, "", (byte C) => ((int)C).ToString("X2")),
+					ArrayHandler.ArrayToString<byte>(code, "", (byte C) => C.ToString("X2")),
 					" Count: ",
 					this.UnknownOpcodesDatabase[code].Count.ToString()
 				});
@@ -1032,7 +1028,7 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 
 		private List<OpcodeParser.ParserTraceElement> ErrorusFunctions = new List<OpcodeParser.ParserTraceElement>();
 
-		private ulong MaxLoopCount = 4294967295uL;
+		private ulong MaxLoopCount = uint.MaxValue;
 
 		private Dictionary<string, OpcodeParser.OpcodeInformation> OpcodeInformationCache = new Dictionary<string, OpcodeParser.OpcodeInformation>();
 
@@ -1175,20 +1171,20 @@ namespace torneTec.EIF.Datahandler.OpcodeParser.Functions
 					{
 						if (ParserTraceElement.IsBreakpoint)
 						{
-							Console.WriteLine(prefix + "0x0{0:X}: 0x{1}: {2} <== Break", ParserTraceElement.Address, ArrayHandler.ArrayToString<byte>(iDatContent.GetValue(ParserTraceElement.iObjectOpcode), "", (byte C) => ((int)C).ToString("X2")), iDatName.GetValue(ParserTraceElement.iObjectOpcode));
+							Console.WriteLine(prefix + "0x0{0:X}: 0x{1}: {2} <== Break", ParserTraceElement.Address, ArrayHandler.ArrayToString<byte>(iDatContent.GetValue(ParserTraceElement.iObjectOpcode), "", (byte C) => C.ToString("X2")), iDatName.GetValue(ParserTraceElement.iObjectOpcode));
 						}
 						else
 						{
 							if (ParserTraceElement.IsErrorus)
 							{
-								Console.WriteLine(prefix + "0x0{0:X}: 0x{1}: {2} <== Failed", ParserTraceElement.Address, ArrayHandler.ArrayToString<byte>(iDatContent.GetValue(ParserTraceElement.iObjectOpcode), "", (byte C) => ((int)C).ToString("X2")), iDatName.GetValue(ParserTraceElement.iObjectOpcode));
+								Console.WriteLine(prefix + "0x0{0:X}: 0x{1}: {2} <== Failed", ParserTraceElement.Address, ArrayHandler.ArrayToString<byte>(iDatContent.GetValue(ParserTraceElement.iObjectOpcode), "", (byte C) => C.ToString("X2")), iDatName.GetValue(ParserTraceElement.iObjectOpcode));
 								Console.WriteLine(prefix + "ActionPrepare:\n{0}", prefix + "  " + ParserTraceElement.ActionPrepare.Replace("  ", " ").Replace("; ", ";").Replace(";", "\n" + prefix + "  "));
 								Console.WriteLine(prefix + "ActionExecute:\n{0}", prefix + "  " + ParserTraceElement.ActionExecute.Replace("  ", " ").Replace("; ", ";").Replace(";", "\n" + prefix + "  "));
 								Console.WriteLine(prefix + "ActionPost:\n{0}", prefix + "  " + ParserTraceElement.ActionPost.Replace("  ", " ").Replace("; ", ";").Replace(";", "\n" + prefix + "  "));
 							}
 							else
 							{
-								Console.WriteLine(prefix + "0x0{0:X}: 0x{1}: {2} <== OK", ParserTraceElement.Address, ArrayHandler.ArrayToString<byte>(iDatContent.GetValue(ParserTraceElement.iObjectOpcode), "", (byte C) => ((int)C).ToString("X2")), iDatName.GetValue(ParserTraceElement.iObjectOpcode));
+								Console.WriteLine(prefix + "0x0{0:X}: 0x{1}: {2} <== OK", ParserTraceElement.Address, ArrayHandler.ArrayToString<byte>(iDatContent.GetValue(ParserTraceElement.iObjectOpcode), "", (byte C) => C.ToString("X2")), iDatName.GetValue(ParserTraceElement.iObjectOpcode));
 								Console.WriteLine(prefix + "ActionPrepare:\n{0}", prefix + "  " + ParserTraceElement.ActionPrepare.Replace("  ", " ").Replace("; ", ";").Replace(";", ";\n" + prefix + "  "));
 								Console.WriteLine(prefix + "ActionExecute:\n{0}", prefix + "  " + ParserTraceElement.ActionExecute.Replace("  ", " ").Replace("; ", ";").Replace(";", "\n" + prefix + "  "));
 								Console.WriteLine(prefix + "ActionPost:\n{0}", prefix + "  " + ParserTraceElement.ActionPost.Replace("  ", " ").Replace("; ", ";").Replace(";", "\n" + prefix + "  "));
